@@ -12,7 +12,7 @@ public static class AnnotationGeometry
     /// <summary>Computes the arrowhead for a line from <paramref name="from"/> to <paramref name="to"/>:
     /// the tip, the two barb points and the point where the shaft should end. Returns null for
     /// lines too short to carry a head.</summary>
-    public static (Vector2, Vector2, Vector2, Vector2)? ArrowHead(Vector2 from, Vector2 to, float thickness)
+    public static (Vector2 Tip, Vector2 Left, Vector2 Right, Vector2 LineEnd)? ArrowHead(Vector2 from, Vector2 to, float thickness)
     {
         Vector2 delta = to - from;
         float length = delta.Length();

@@ -115,7 +115,7 @@ public sealed class GraphProvider : IMailProvider, ICalendarProvider
         {
             throw new SignInRequiredException();
         }
-        var token = await _auth.GetAccessTokenAsync(_clientIdAccessor() ?? "", account.MsalHomeAccountId, interactive: false, ct);
+        var token = await _auth.GetAccessTokenAsync(_clientIdAccessor() ?? "", account.MsalHomeAccountId, forceInteractive: false, ct);
         using var req = new HttpRequestMessage(HttpMethod.Get, url);
         req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
         if (prefer != null)

@@ -69,7 +69,7 @@ public static class IcsParser
     /// <summary>Parses .ics text, expanding recurrences that intersect [from, to).</summary>
     public static IReadOnlyList<CalendarEventItem> Parse(string icsText, string accountId, DateTimeOffset from, DateTimeOffset to)
     {
-        var calendar = Calendar.Load(icsText)
+        var calendar = Ical.Net.Calendar.Load(icsText)
                        ?? throw new InvalidOperationException("The feed is not a valid iCalendar file.");
 
         // Start recurrence expansion one day early so events that began before the window but still run into it appear.
