@@ -1,0 +1,16 @@
+using DevDock.Core.Providers;
+using DevDock.Core.Services;
+using DevDock.Core.Storage;
+using DevDock.Stubs;
+
+namespace DevDock.Core.Tests;
+
+/// <summary>Builds the refresher the way the app joins its parts.</summary>
+public static class Fixtures
+{
+    public static AccountRefresher Refresher(HttpClient http, ISecretStore? secrets = null, MicrosoftAuthService? auth = null,
+        string clientId = "") =>
+        new(new ImapMailProvider(secrets ?? new MemorySecretStore()),
+            new GraphProvider(http, auth ?? new MicrosoftAuthService(http, secrets ?? new MemorySecretStore()), () => clientId),
+            new IcsCalendarProvider(http));
+}
