@@ -88,7 +88,7 @@ public sealed class MicrosoftAuthService
             {
                 if (_secrets.Get(key) is { } stored)
                 {
-                    args.TokenCache.DeserializeMsalV3(Convert.FromBase64String(stored));
+                    args.TokenCache.DeserializeMsalV3(Convert.FromBase64String(stored), shouldClearExistingCache: true);
                 }
             });
             app.UserTokenCache.SetAfterAccess(args =>
