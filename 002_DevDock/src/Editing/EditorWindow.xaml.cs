@@ -1,5 +1,4 @@
 using DevDock.Capture;
-using DevDock.Core.Conversion;
 using DevDock.Core.Editing;
 using Microsoft.Graphics.Canvas;
 using Microsoft.Graphics.Canvas.Geometry;
@@ -73,7 +72,7 @@ public sealed partial class EditorWindow : Window
         SizeToImage(width, height);
     }
 
-    public static void Open(ScreenBitmap shot, string path) => new EditorWindow(path, shot, shot.Width, shot.Height).Activate();
+    public static void Open(ScreenBitmap shot, string? path) => new EditorWindow(path, shot, shot.Width, shot.Height).Activate();
 
     public static async System.Threading.Tasks.Task OpenFileAsync(string path)
     {

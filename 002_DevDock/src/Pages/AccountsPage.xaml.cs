@@ -90,9 +90,9 @@ public sealed partial class AccountsPage : Page
         if (KindBox.SelectedItem is null) return;
         var kind = SelectedKind;
         ImapPanel.Visibility = kind == AccountKind.Imap ? Visibility.Visible : Visibility.Collapsed;
-        MsPanel.Visibility = kind == AccountKind.Microsoft ? Visibility.Visible : Visibility.Collapsed;
-        IcsPanel.Visibility = kind == AccountKind.Ics ? Visibility.Visible : Visibility.Collapsed;
-        AddDialog.PrimaryButtonText = kind == AccountKind.Microsoft ? "Sign in" : "Add";
+        MsPanel.Visibility = kind == AccountKind.Microsoft365 ? Visibility.Visible : Visibility.Collapsed;
+        IcsPanel.Visibility = kind == AccountKind.IcsCalendar ? Visibility.Visible : Visibility.Collapsed;
+        AddDialog.PrimaryButtonText = kind == AccountKind.Microsoft365 ? "Sign in" : "Add";
     }
 
     private void PresetBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -141,7 +141,7 @@ public sealed partial class AccountsPage : Page
                     App.Services.Secrets.Set(SecretKeys.ImapPassword(account.Id), PasswordBox.Password);
                     if (account.DisplayName.Length == 0) account.DisplayName = account.Username;
                     break;
-                case AccountKind.Microsoft:
+                case AccountKind.Microsoft365:
                     var (homeId, username) = await App.Services.MicrosoftAuth.SignInAsync(Config.Settings.MicrosoftClientId ?? "", CancellationToken.None);
                     if (Config.State.Accounts.Any(a => a.MsalHomeAccountId == homeId))
                         throw new InvalidOperationException($"{username} is already added.");
@@ -150,7 +150,7 @@ public sealed partial class AccountsPage : Page
                     account.WebMailUrl = "https://outlook.office.com/mail/";
                     if (account.DisplayName.Length == 0) account.DisplayName = username;
                     break;
-                case AccountKind.Ics:
+                case AccountKind.IcsCalendar:
                     var ics = IcsCalendarProvider.NormalizeUrl(IcsBox.Text);
                     account.IcsUrl = IcsBox.Text.Trim();
                     if (account.DisplayName.Length == 0) account.DisplayName = ics.Host;

@@ -92,7 +92,7 @@ namespace DevDock.Pages
             for (int i = 0; i < result.Rows.Count; i++)
             {
                 DiffRow row = result.Rows[i];
-                if (diffOnly && row.Kind == DiffKind.Unchanged)
+                if (diffOnly && row.Kind == DiffKind.Equal)
                 {
                     continue;
                 }

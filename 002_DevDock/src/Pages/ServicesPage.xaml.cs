@@ -13,12 +13,12 @@ public sealed class AccountRow
         Account = account;
         Name = account.DisplayName;
         Accent = Formatting.Brush(account.Color);
-        CanReconnect = account.Kind == AccountKind.Microsoft;
+        CanReconnect = account.Kind == AccountKind.Microsoft365;
         Details = account.Kind switch
         {
             AccountKind.Imap => $"IMAP · {account.Username} @ {account.ImapHost}:{account.ImapPort}",
-            AccountKind.Microsoft => "Microsoft 365 · " + account.Username,
-            AccountKind.IcsFeed => "Calendar feed · " + account.IcsUrl,
+            AccountKind.Microsoft365 => "Microsoft 365 · " + account.Username,
+            AccountKind.IcsCalendar => "Calendar feed · " + account.IcsUrl,
             _ => "",
         };
     }
