@@ -21,6 +21,7 @@ public sealed class MicrosoftTests : IDisposable
         stubs = Path.Combine(stubs, "stubs");
         if (!Environment.GetEnvironmentVariable("PATH")!.StartsWith(stubs))
             Environment.SetEnvironmentVariable("PATH", stubs + ":" + Environment.GetEnvironmentVariable("PATH"));
+        Environment.SetEnvironmentVariable("SUDO_USER", null); // MSAL opens no browser for a process started with sudo
 
         static JsonObject Message(string subject, string name, int hoursAgo, bool read) => new()
         {
