@@ -130,8 +130,10 @@ public sealed class MicrosoftCloudStub : HttpMessageHandler
         if (query.TryGetValue("$orderby", out var orderBy))
         {
             var parts = orderBy.Split(' ');
-            var sorted = rows.OrderBy(r => At(r, parts[0])?.ToString(), Comparer<string?>.Create((a, b) => Compare(a, b)));
-            rows = parts.Length > 1 && parts[1] == "desc" ? sorted.Reverse() : sorted;
+            var byValue = Comparer<string?>.Create((a, b) => Compare(a, b));
+            rows = parts.Length > 1 && parts[1] == "desc"
+                ? rows.OrderByDescending(r => At(r, parts[0])?.ToString(), byValue)
+                : rows.OrderBy(r => At(r, parts[0])?.ToString(), byValue);
         }
         if (query.TryGetValue("$top", out var top))
         {
