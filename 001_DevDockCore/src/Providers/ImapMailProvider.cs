@@ -50,7 +50,7 @@ public sealed class ImapMailProvider : IMailProvider
         {
             var summaries = await inbox.FetchAsync(newest,
                 MessageSummaryItems.Envelope | MessageSummaryItems.InternalDate | MessageSummaryItems.PreviewText, ct);
-            foreach (var m in summaries.OrderByDescending(m => m.Envelope?.Date ?? m.InternalDate ?? DateTimeOffset.MinValue))
+            foreach (var m in summaries)
             {
                 var sender = m.Envelope?.From.Mailboxes.FirstOrDefault();
                 var preview = m.PreviewText?.Trim() ?? "";
@@ -63,6 +63,6 @@ public sealed class ImapMailProvider : IMailProvider
             }
         }
         await client.DisconnectAsync(true, ct);
-        return new MailSnapshot(unread.Count, items);
+        return new MailSnapshot(unread.Count, items.OrderByDescending(i => i.Received).ToList());
     }
 }
