@@ -9,8 +9,11 @@ namespace DevDock.Core.Tests;
 public static class Fixtures
 {
     public static AccountRefresher Refresher(HttpClient http, ISecretStore? secrets = null, MicrosoftAuthService? auth = null,
-        string clientId = "") =>
-        new(new ImapMailProvider(secrets ?? new MemorySecretStore()),
-            new GraphProvider(http, auth ?? new MicrosoftAuthService(http, secrets ?? new MemorySecretStore()), () => clientId),
+        string clientId = "")
+    {
+        secrets ??= new MemorySecretStore();
+        return new(new ImapMailProvider(secrets),
+            new GraphProvider(http, auth ?? new MicrosoftAuthService(http, secrets), () => clientId),
             new IcsCalendarProvider(http));
+    }
 }
