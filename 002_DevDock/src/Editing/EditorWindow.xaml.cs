@@ -375,7 +375,7 @@ public sealed partial class EditorWindow : Window
     private async System.Threading.Tasks.Task<bool> SaveAsync()
     {
         if (_path is null) return await SaveAsAsync();
-        await WriteFileAsync(_path);
+        if (!await WriteFileAsync(_path)) return false;
         if (!App.Services.Config.Settings.ScreenshotCopyToClipboard) ShowStatus("Saved", InfoBarSeverity.Success);
         else if (await CopyAsync()) ShowStatus("Saved and copied", InfoBarSeverity.Success);
         return true;
@@ -390,24 +390,33 @@ public sealed partial class EditorWindow : Window
         WinRT.Interop.InitializeWithWindow.Initialize(picker, WinRT.Interop.WindowNative.GetWindowHandle(this));
         var file = await picker.PickSaveFileAsync();
         if (file is null) return false;
-        await WriteFileAsync(file.Path);
+        if (!await WriteFileAsync(file.Path)) return false;
         _path = file.Path;
         UpdateTitle();
         ShowStatus($"Saved {file.Name}", InfoBarSeverity.Success);
         return true;
     }
 
-    private async System.Threading.Tasks.Task WriteFileAsync(string path)
+    private async System.Threading.Tasks.Task<bool> WriteFileAsync(string path)
     {
         var format = path.EndsWith(".jpg", StringComparison.OrdinalIgnoreCase) || path.EndsWith(".jpeg", StringComparison.OrdinalIgnoreCase)
             ? CanvasBitmapFileFormat.Jpeg : CanvasBitmapFileFormat.Png;
         using var encoded = await RenderAsync(format);
-        if (encoded is null) return;
-        await using (var file = File.Create(path))
-            await encoded.AsStreamForRead().CopyToAsync(file);
+        if (encoded is null) return false;
+        try
+        {
+            await using (var file = File.Create(path))
+                await encoded.AsStreamForRead().CopyToAsync(file);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            ShowStatus($"Couldn't save: {ex.Message}", InfoBarSeverity.Error);
+            return false;
+        }
         _document.MarkSaved();
         UpdateTitle();
         App.Services.Screenshots.NotifyChanged(path);
+        return true;
     }
 
     private void ShowStatus(string message, InfoBarSeverity severity)

@@ -155,7 +155,7 @@ public sealed partial class ScreenshotsPage : Page
 
     private async void Copy_Click(object sender, RoutedEventArgs e)
     {
-        if ((sender as FrameworkElement)?.Tag is not ScreenshotItem item)
+        if ((sender as FrameworkElement)?.Tag is not ScreenshotItem item || !File.Exists(item.Path))
             return;
 
         var file = await StorageFile.GetFileFromPathAsync(item.Path);
