@@ -30,7 +30,7 @@ public sealed partial class EditorWindow : Window
 {
     private static readonly uint[] Palette =
     [
-        4293212469, 0xFFFB8C00, 0xFFFDD835, 0xFF43A047,
+        0xFFE53935, 0xFFFB8C00, 0xFFFDD835, 0xFF43A047,
         0xFF1E88E5, 0xFF8E24AA, 0xFF212121, 0xFFFFFFFF
     ];
     private static readonly float[] Thickness = [3f, 5f, 9f];
@@ -74,7 +74,7 @@ public sealed partial class EditorWindow : Window
 
     public static void Open(ScreenBitmap shot, string? path) => new EditorWindow(path, shot, shot.Width, shot.Height).Activate();
 
-    public static async System.Threading.Tasks.Task OpenFileAsync(string path)
+    public static async Task OpenFileAsync(string path)
     {
         var file = await StorageFile.GetFileFromPathAsync(path);
         var properties = await file.Properties.GetImagePropertiesAsync();
@@ -84,7 +84,7 @@ public sealed partial class EditorWindow : Window
     private void Surface_CreateResources(CanvasControl sender, CanvasCreateResourcesEventArgs args) =>
         args.TrackAsyncAction(LoadImageAsync(sender).AsAsyncAction());
 
-    private async System.Threading.Tasks.Task LoadImageAsync(CanvasControl sender) =>
+    private async Task LoadImageAsync(CanvasControl sender) =>
         _image = _shot is not null
             ? CanvasBitmap.CreateFromBytes(sender, _shot.Pixels, _shot.Width, _shot.Height,
                 Windows.Graphics.DirectX.DirectXPixelFormat.B8G8R8A8UIntNormalized, 96f)
@@ -284,7 +284,7 @@ public sealed partial class EditorWindow : Window
         {
             bool selected = (uint)button.Tag == _color;
             button.BorderThickness = new Thickness(selected ? 2 : 0);
-            button.BorderBrush = selected ? (Microsoft.UI.Xaml.Media.Brush)Microsoft.UI.Xaml.Application.Current.Resources["AccentFillColorDefaultBrush"] : null;
+            button.BorderBrush = selected ? (Brush)Application.Current.Resources["AccentFillColorDefaultBrush"] : null;
         }
     }
 
@@ -294,13 +294,13 @@ public sealed partial class EditorWindow : Window
 
     private void Clear_Click(object sender, RoutedEventArgs e) => _document.Clear();
 
-    private void Undo_Invoked(Microsoft.UI.Xaml.Input.KeyboardAccelerator sender, Microsoft.UI.Xaml.Input.KeyboardAcceleratorInvokedEventArgs args) { _document.Undo(); args.Handled = true; }
+    private void Undo_Invoked(KeyboardAccelerator sender, KeyboardAcceleratorInvokedEventArgs args) { _document.Undo(); args.Handled = true; }
 
-    private void Redo_Invoked(Microsoft.UI.Xaml.Input.KeyboardAccelerator sender, Microsoft.UI.Xaml.Input.KeyboardAcceleratorInvokedEventArgs args) { _document.Redo(); args.Handled = true; }
+    private void Redo_Invoked(KeyboardAccelerator sender, KeyboardAcceleratorInvokedEventArgs args) { _document.Redo(); args.Handled = true; }
 
-    private async void Copy_Invoked(Microsoft.UI.Xaml.Input.KeyboardAccelerator sender, Microsoft.UI.Xaml.Input.KeyboardAcceleratorInvokedEventArgs args) { args.Handled = true; await CopyAndMaybeCloseAsync(); }
+    private async void Copy_Invoked(KeyboardAccelerator sender, KeyboardAcceleratorInvokedEventArgs args) { args.Handled = true; await CopyAndMaybeCloseAsync(); }
 
-    private async void Save_Invoked(Microsoft.UI.Xaml.Input.KeyboardAccelerator sender, Microsoft.UI.Xaml.Input.KeyboardAcceleratorInvokedEventArgs args) { args.Handled = true; CloseAfterSave(await SaveAsync()); }
+    private async void Save_Invoked(KeyboardAccelerator sender, KeyboardAcceleratorInvokedEventArgs args) { args.Handled = true; CloseAfterSave(await SaveAsync()); }
 
     private async void Copy_Click(object sender, RoutedEventArgs e) => await CopyAndMaybeCloseAsync();
 
@@ -308,7 +308,7 @@ public sealed partial class EditorWindow : Window
 
     private async void SaveAs_Click(object sender, RoutedEventArgs e) => CloseAfterSave(await SaveAsAsync());
 
-    private async System.Threading.Tasks.Task CopyAndMaybeCloseAsync()
+    private async Task CopyAndMaybeCloseAsync()
     {
         if (!await CopyAsync()) return;
         if (App.Services.Config.Settings.CloseEditorAfterCopy)
@@ -341,7 +341,7 @@ public sealed partial class EditorWindow : Window
         Title = title;
     }
 
-    private async System.Threading.Tasks.Task<InMemoryRandomAccessStream?> RenderAsync(CanvasBitmapFileFormat format)
+    private async Task<InMemoryRandomAccessStream?> RenderAsync(CanvasBitmapFileFormat format)
     {
         CommitText();
         if (_image is null) return null;
@@ -359,7 +359,7 @@ public sealed partial class EditorWindow : Window
         return stream;
     }
 
-    private async System.Threading.Tasks.Task<bool> CopyAsync()
+    private async Task<bool> CopyAsync()
     {
         using var png = await RenderAsync(CanvasBitmapFileFormat.Png);
         if (png is null) return false;
@@ -372,7 +372,7 @@ public sealed partial class EditorWindow : Window
         return true;
     }
 
-    private async System.Threading.Tasks.Task<bool> SaveAsync()
+    private async Task<bool> SaveAsync()
     {
         if (_path is null) return await SaveAsAsync();
         if (!await WriteFileAsync(_path)) return false;
@@ -381,7 +381,7 @@ public sealed partial class EditorWindow : Window
         return true;
     }
 
-    private async System.Threading.Tasks.Task<bool> SaveAsAsync()
+    private async Task<bool> SaveAsAsync()
     {
         var picker = new FileSavePicker { SuggestedStartLocation = PickerLocationId.PicturesLibrary };
         picker.SuggestedFileName = _path is null ? $"Screenshot {DateTime.Now:yyyy-MM-dd HHmmss}" : System.IO.Path.GetFileNameWithoutExtension(_path) + " (edited)";
@@ -397,7 +397,7 @@ public sealed partial class EditorWindow : Window
         return true;
     }
 
-    private async System.Threading.Tasks.Task<bool> WriteFileAsync(string path)
+    private async Task<bool> WriteFileAsync(string path)
     {
         var format = path.EndsWith(".jpg", StringComparison.OrdinalIgnoreCase) || path.EndsWith(".jpeg", StringComparison.OrdinalIgnoreCase)
             ? CanvasBitmapFileFormat.Jpeg : CanvasBitmapFileFormat.Png;
