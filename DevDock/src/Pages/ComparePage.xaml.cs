@@ -192,8 +192,7 @@ namespace DevDock.Pages
         private async Task LoadFileAsync(StorageFile file, bool left)
         {
             string text;
-            Stream stream = await file.OpenStreamForReadAsync();
-            using (var reader = new StreamReader(stream, true))
+            using (var reader = new StreamReader(await file.OpenStreamForReadAsync(), true))
             {
                 text = await reader.ReadToEndAsync();
             }

@@ -93,8 +93,7 @@ public sealed partial class ScreenshotsPage : Page
         try
         {
             var file = await StorageFile.GetFileFromPathAsync(path);
-            StorageItemThumbnail thumb = await file.GetThumbnailAsync(ThumbnailMode.PicturesView, 240);
-            using (thumb)
+            using (var thumb = await file.GetThumbnailAsync(ThumbnailMode.PicturesView, 240))
             {
                 await bitmap.SetSourceAsync(thumb);
             }
